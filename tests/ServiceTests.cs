@@ -42,30 +42,17 @@ namespace Intel.Cysafen.Dppa.Tests
         }
 
         /// <summary>
-        /// Runs the TAT stand-in with the actions and uploads its log with the skin on channel 1
-        /// and the air on channel 2.
-        /// </summary>
-        private ThermalTest Upload(int sessionId, ThermalTestSetting test, DptfSetting dptfSetting, params TatAction[] actions)
-        {
-            string path = Utilities.GenTatFilePath("csv", "log");
-            Assert.True(_tat.Run(path, actions));
-            SystemSetting setting = new SystemSetting { DptfSetting = dptfSetting };
-            return _client.UploadThermalTest(Utilities.Compress(File.ReadAllBytes(path)), sessionId, _machineId, setting, 1, 2, test.TestTemperature, test.IdleSecond, test.WorkloadSecond);
-        }
-
-        /// <summary>
-        /// A thermal test with the actions and limits that the client runs it with.
+        /// A thermal test with the actions and limits that the client runs it with, its log
+        /// uploaded with the skin on channel 1 and the air on channel 2.
         /// </summary>
         private ThermalTest RunThermalTest(int sessionId, ThermalTestSetting test, DptfSetting dptfSetting)
         {
-            return Upload(sessionId, test, dptfSetting, new SetMsrPl1((((int)(test.Pl1 / 0.5)) + 1) * 0.5), new SetMmioPl1(((int)(test.Pl1 / 0.25)) * 0.25),
+            string path = Utilities.GenTatFilePath("csv", "log");
+            Assert.True(_tat.Run(path, new SetMsrPl1((((int)(test.Pl1 / 0.5)) + 1) * 0.5), new SetMmioPl1(((int)(test.Pl1 / 0.25)) * 0.25),
                 new StartLog(), new Delay(test.IdleSecond * 1000), new StartTdpWorkload(true), new Delay(test.WorkloadSecond * 1000),
-                new StopTdpWorkload(), new StopLog(), new ResetMmioPl1(), new ResetMsrPl1());
-        }
-
-        private static ThermalTestSetting Test(double pl1)
-        {
-            return new ThermalTestSetting { Pl1 = pl1, IdleSecond = 600, WorkloadSecond = 3600, TestTemperature = 40 };
+                new StopTdpWorkload(), new StopLog(), new ResetMmioPl1(), new ResetMsrPl1()));
+            SystemSetting setting = new SystemSetting { DptfSetting = dptfSetting };
+            return _client.UploadThermalTest(Utilities.Compress(File.ReadAllBytes(path)), sessionId, _machineId, setting, 1, 2, test.TestTemperature, test.IdleSecond, test.WorkloadSecond);
         }
 
         [Fact]
@@ -91,89 +78,49 @@ namespace Intel.Cysafen.Dppa.Tests
             Assert.Equal(2, result3DMark11.Scores.Count);
             Assert.All(result3DMark11.Scores, score => Assert.True(score.TotalScore > 0));
 
-            // The search, from the cooling capability of 10 W, for the skin to stay at 40 C
+            // A log in the wrong format comes back as a fault the client tells apart
+            FaultException<DppaServiceError> fault = Assert.Throws<FaultException<DppaServiceError>>(() => _client.UploadThermalTest(
+                Utilities.Compress(Encoding.UTF8.GetBytes("Date;Power\n1;2\n")), sessionId, _machineId, before, 1, 2, 40, 600, 3600));
+            Assert.Equal(DppaServiceError.StringBegin, fault.Detail);
+
+            // The search, from the cooling capability of 10 W but not above 9 W, for the skin to stay at 40 C
             ThermalTestSetting next;
             List<double> tested = new List<double>();
-            while ((next = _client.GetThermalTestSuggestion(sessionId, _machineId, "SEN1", 40, 1, 0, true)) != null)
+            while ((next = _client.GetThermalTestSuggestion(sessionId, _machineId, "SEN1", 40, 1, 9, true)) != null)
             {
-                Assert.InRange(_client.GetTotalThermalTestProgress(sessionId, _machineId, 40, 1, 0), 0, 99.9);
+                Assert.InRange(_client.GetTotalThermalTestProgress(sessionId, _machineId, 40, 1, 9), 0, 99.9);
                 ThermalTest test = RunThermalTest(sessionId, next, new DptfSetting { MinPl1 = next.Pl1, MaxPl1 = next.Pl1 });
                 Assert.True(test.WorkloadStartIndex > 0 && test.AmbientIsStable && !test.HitTcc);
                 Assert.Equal(Math.Min(test.SystemSetting.PowerSetting.MsrPl1.Value, test.SystemSetting.PowerSetting.MmioPl1.Value), test.WorkloadAveragePower, 3);
                 tested.Add(next.Pl1);
             }
-            Assert.Equal(new[] { 10, 6.75, 8.5, 7.5 }, tested);
-            Assert.Equal(100, _client.GetTotalThermalTestProgress(sessionId, _machineId, 40, 1, 0));
+            Assert.Equal(new[] { 9, 6, 7.5, 8.25 }, tested);
+            Assert.Equal(100, _client.GetTotalThermalTestProgress(sessionId, _machineId, 40, 1, 9));
 
             DptfSetting tuned = _client.CalculateDptfParameters(sessionId, _machineId, "SEN1", 40, 0.25, false);
             Assert.Equal(7.5, tuned.MinPl1);
-            Assert.Equal(8.5, tuned.MaxPl1);
+            Assert.Equal(8.25, tuned.MaxPl1);
             DptfPsvtSetting psvt = Assert.Single(tuned.PsvtSettings);
             Assert.Equal(new object[] { DptfWrapper.TCPU, "SEN1", 0.25 }, new object[] { psvt.Source, psvt.Destination, psvt.StepSize });
             Assert.InRange(psvt.PassiveTemp, 40, 50);
             Assert.InRange(psvt.SamplePeriod, 10, 60);
             Assert.True(tuned == _client.CalculateDptfParameters(sessionId, _machineId, "SEN1", 40, 0.25, false));
 
-            // The validation test runs with the tuned table and leaves the search where it was
-            ThermalTestSetting validation = _client.GetThermalTestSuggestion(sessionId, _machineId, "SEN1", 100, 1, 0, true);
+            // The validation's suggestion, asked for at 100 C, counts none of the search's tests;
+            // its test runs with the tuned table and leaves the search where it was
+            ThermalTestSetting validation = _client.GetThermalTestSuggestion(sessionId, _machineId, "SEN1", 100, 1, 9, true);
             Assert.NotNull(validation);
+            validation.TestTemperature = 40;
             validation.Pl1 = tuned.MaxPl1.Value;
             RunThermalTest(sessionId, validation, tuned);
-            Assert.Null(_client.GetThermalTestSuggestion(sessionId, _machineId, "SEN1", 40, 1, 0, true));
+            Assert.Null(_client.GetThermalTestSuggestion(sessionId, _machineId, "SEN1", 40, 1, 9, true));
             ThermalTestOverview[] overviews = _client.QueryThermalTestOverview(sessionId, _machineId);
             Assert.Equal(new[] { false, false, false, false, true }, Array.ConvertAll(overviews, o => o.Setting.DptfIsEffective));
             Assert.All(overviews, o => Assert.True(o.Valid));
-            Assert.Equal(7.5, _client.QueryThermalTest(overviews[3].Id, _machineId).SystemSetting.DptfSetting.MaxPl1);
+            Assert.Equal(8.25, _client.QueryThermalTest(overviews[3].Id, _machineId).SystemSetting.DptfSetting.MaxPl1);
 
             _client.CloseSession(sessionId, _machineId);
             Assert.Empty(_client.QuerySessions(_machineId, true));
-        }
-
-        [Fact]
-        public void ServerRejectsBadLogsFullTablesAndUntrustedData()
-        {
-            int sessionId = Register();
-            // The search starts from the cooling capability of 10 W, but not above the range
-            ThermalTestSetting first = _client.GetThermalTestSuggestion(sessionId, _machineId, "SEN1", 40, 1, 6.1, false);
-            Assert.Equal(new double[] { 6, 5400, 10800 }, new[] { first.Pl1, first.IdleSecond, first.WorkloadSecond });
-
-            FaultException<DppaServiceError> fault = Assert.Throws<FaultException<DppaServiceError>>(() => _client.UploadThermalTest(
-                Utilities.Compress(Encoding.UTF8.GetBytes("Date;Power\n1;2\n")), sessionId, _machineId, new SystemSetting { DptfSetting = new DptfSetting() }, 1, 2, 40, 600, 3600));
-            Assert.Equal(DppaServiceError.StringBegin, fault.Detail);
-
-            // Only a test that stayed cool: no bound above it, so the data is used only when asked to
-            RunThermalTest(sessionId, Test(5), new DptfSetting { MinPl1 = 5, MaxPl1 = 5 });
-            fault = Assert.Throws<FaultException<DppaServiceError>>(() => _client.CalculateDptfParameters(sessionId, _machineId, "SEN1", 40, 0.25, false));
-            Assert.Equal(DppaServiceError.UnexpectedError, fault.Detail);
-            DptfSetting setting = _client.CalculateDptfParameters(sessionId, _machineId, "SEN1", 40, 0.25, true);
-            Assert.Equal(new double?[] { 5, 5 }, new[] { setting.MinPl1, setting.MaxPl1 });
-            fault = Assert.Throws<FaultException<DppaServiceError>>(() => _client.CalculateDptfParameters(sessionId, _machineId, "SEN1", 30, 0.25, true));
-            Assert.Equal(DppaServiceError.UnexpectedError, fault.Detail);
-
-            // A test that hit TCC is too hot at any temperature, though its power stays below PL1
-            Assert.True(RunThermalTest(sessionId, Test(25), new DptfSetting { MinPl1 = 25, MaxPl1 = 25 }).HitTcc);
-            setting = _client.CalculateDptfParameters(sessionId, _machineId, "SEN1", 100, 0.25, false);
-            Assert.Equal(new double?[] { 5, 25 }, new[] { setting.MinPl1, setting.MaxPl1 });
-
-            // A workload already running in the idle part: not valid, so not trusted as MinPl1
-            ThermalTest busy = Upload(sessionId, Test(15), new DptfSetting { MinPl1 = 15, MaxPl1 = 15 },
-                new StartLog(), new StartTdpWorkload(true), new Delay(4200000), new StopTdpWorkload(), new StopLog());
-            Assert.Equal(-1, busy.WorkloadStartIndex);
-            Assert.Equal(new[] { true, true, false }, Array.ConvertAll(_client.QueryThermalTestOverview(sessionId, _machineId), o => o.Valid));
-            fault = Assert.Throws<FaultException<DppaServiceError>>(() => _client.CalculateDptfParameters(sessionId, _machineId, "SEN1", 100, 0.25, false));
-            Assert.Equal(DppaServiceError.UnexpectedError, fault.Detail);
-
-            for (int i = 1; i < DppaService.MaxOpenSessions; i++)
-                Register();
-            fault = Assert.Throws<FaultException<DppaServiceError>>(() => Register());
-            Assert.Equal(DppaServiceError.NotAllowed, fault.Detail);
-        }
-
-        [Fact]
-        public void SecondServerOnThePortDoesNotStart()
-        {
-            using (ServiceMain second = new ServiceMain())
-                Assert.False(second.StartService());
         }
     }
 

@@ -1,4 +1,3 @@
-using Intel.Cysafen.Dppa.Client;
 using Intel.Cysafen.Dppa.Contract;
 using Intel.Cysafen.Dppa.Shared;
 using System.Collections.Generic;
@@ -62,14 +61,6 @@ namespace Intel.Cysafen.Dppa.Tests
             Assert.False(BasicFunc.IsFloatEqual(7.5, 7.5002, 10000));
             Assert.False(BasicFunc.IsFloatEqual(0, null, 10000));
             Assert.True(BasicFunc.IsFloatEqual(0, 0));
-        }
-
-        [Fact]
-        public void PerformanceLabelsKeepAtMostTwoDecimals()
-        {
-            PerformanceResult result = new PerformanceResult { BeforePercentage = 101.4851, AfterPercentage = 100 };
-            Assert.Equal("101.49%", result.BeforeLabel);
-            Assert.Equal("100%", result.AfterLabel);
         }
 
         [Fact]

@@ -272,12 +272,13 @@ namespace Intel.Cysafen.Dppa.Service
         }
 
         /// <summary>
-        /// The tests of the search: those run without a passive table.
+        /// The tests of the search for a temperature: those uploaded for it and run without a
+        /// passive table.
         /// </summary>
-        private List<ThermalRecord> TuningTests(SessionRecord session)
+        private List<ThermalRecord> TuningTests(SessionRecord session, double temperature)
         {
             return KeptOf<ThermalRecord>(session).Select(k => (ThermalRecord)k.Value)
-                .Where(r => !r.Overview.Setting.DptfIsEffective).ToList();
+                .Where(r => !r.Overview.Setting.DptfIsEffective && BasicFunc.IsFloatEqual(temperature, r.Overview.Setting.TestTemperature)).ToList();
         }
 
         private static bool IsTooHot(ThermalRecord record, double temperature)
@@ -302,7 +303,7 @@ namespace Intel.Cysafen.Dppa.Service
         /// </summary>
         private double? NextPl1(SessionRecord session, double temperature, double precision, double maxPl1Range)
         {
-            List<ThermalRecord> tests = TuningTests(session);
+            List<ThermalRecord> tests = TuningTests(session, temperature);
             double? cool, hot;
             Bounds(tests, temperature, out cool, out hot);
             if (cool.HasValue && hot.HasValue && hot - cool <= precision)
@@ -344,7 +345,7 @@ namespace Intel.Cysafen.Dppa.Service
             SessionRecord session = GetSession(sessionId, machineId);
             if (NextPl1(session, temperature, precision, maxPl1Range) == null)
                 return 100;
-            List<ThermalRecord> tests = TuningTests(session);
+            List<ThermalRecord> tests = TuningTests(session, temperature);
             double? cool, hot;
             Bounds(tests, temperature, out cool, out hot);
             bool bounded = cool.HasValue && hot.HasValue;
@@ -361,7 +362,7 @@ namespace Intel.Cysafen.Dppa.Service
         /// </summary>
         public DptfSetting CalculateDptfParameters(int sessionId, string machineId, string participant, double temperature, double stepSize, bool useAvailableData)
         {
-            List<ThermalRecord> tests = TuningTests(GetSession(sessionId, machineId));
+            List<ThermalRecord> tests = TuningTests(GetSession(sessionId, machineId), temperature);
             ThermalRecord chosen = tests.Where(t => !IsTooHot(t, temperature))
                 .OrderByDescending(t => t.Overview.Setting.Pl1).ThenByDescending(t => t.Overview.Valid).FirstOrDefault();
             if (chosen == null)
