@@ -35,12 +35,6 @@ namespace Intel.Cysafen.Dppa.Tests
             _server.Dispose();
         }
 
-        private int Register()
-        {
-            SystemSetting setting = new SystemSetting { DptfSetting = new DptfSetting() };
-            return _client.RegisterMachine(new SystemData(), "BFEBFBFF000806EC", _machineId, "Customer", "Project", "Tablet", "A0", setting, 10).SessionId;
-        }
-
         /// <summary>
         /// A thermal test with the actions and limits that the client runs it with, its log
         /// uploaded with the skin on channel 1 and the air on channel 2.
@@ -59,12 +53,12 @@ namespace Intel.Cysafen.Dppa.Tests
         public void TuningSessionRunsFromRegistrationToCalculatedSetting()
         {
             Assert.True(Utilities.IsSupportedPlatform("BFEBFBFF000806EC", _client.QueryServiceStatus().SupportedPlatform));
-            int sessionId = Register();
+            SystemSetting before = new SystemSetting { DptfSetting = new DptfSetting() };
+            int sessionId = _client.RegisterMachine(new SystemData(), "BFEBFBFF000806EC", _machineId, "Customer", "Project", "Tablet", "A0", before, 10).SessionId;
             Assert.Equal(sessionId, _client.QuerySessions(_machineId, true)[0].SessionId);
             Assert.Equal("Tablet", _client.QuerySystemInformation(sessionId, _machineId).FormFactor);
 
             // The benchmarks before tuning, run by the wrappers and read back by the server
-            SystemSetting before = new SystemSetting { DptfSetting = new DptfSetting() };
             string cinebenchPath = Utilities.GenTempFilePath("txt");
             new CinebenchWrapper(ToolDirectory, "CinebenchStub.exe").Run(cinebenchPath, 2);
             _client.UploadCinebenchResult(Utilities.Compress(File.ReadAllBytes(cinebenchPath)), sessionId, _machineId, before);
