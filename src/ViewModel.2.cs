@@ -431,13 +431,13 @@ namespace Intel.Cysafen.Dppa.Client
         }
 
         /// <summary>
-        /// The semaphore is released before the reset. The waiting caller may resume while the type
-        /// and text are still being cleared.
+        /// The box is cleared before the semaphore is released, so a caller that opens the next box
+        /// at once keeps it.
         /// </summary>
         internal void MessageBoxDone()
         {
-            MessageBoxLock.Release();
             ResetMessagebox();
+            MessageBoxLock.Release();
         }
 
         internal void YesNoMessageBoxYes()

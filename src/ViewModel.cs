@@ -790,7 +790,8 @@ namespace Intel.Cysafen.Dppa.Client
                 Tat = new TatWrapper(Path.GetDirectoryName(TatPath), Path.GetFileName(TatPath), participants.ToArray());
                 string log = Utilities.GenTatFilePath("csv", "log");
                 // A 10-second sample log checks that an ambient sensor column is present. Without
-                // it a KeyNotFoundException means no sensor, and the user is asked to shut down.
+                // it a KeyNotFoundException means no sensor: the user is told, and it is rethrown so
+                // no stage runs while the application shuts down.
                 TatRun(log, new StartLog(), new Delay(10000), new StopLog());
                 using (TatLogParser parser = new TatLogParser(ReadAllBytes(log)))
                 {
@@ -803,6 +804,7 @@ namespace Intel.Cysafen.Dppa.Client
                         Logger.Error("Phidget is not connected to the system or TAT is unable to detect phidget");
                         SimpleMessageBoxShow("Phidget is not connected to the system or TAT is unable to detect phidget, please resolve the issue and restart the process");
                         ShutdownApplication();
+                        throw;
                     }
                 }
                 File.Delete(log);
