@@ -46,7 +46,7 @@ namespace Intel.Cysafen.Dppa.Client
 
         /// <summary>
         /// ProgressChanged is wired to DemoAction instead of OneAction. Setting CurrentProgress to
-        /// 1 after the disclaimer starts the scripted stages.
+        /// the first stage after the disclaimer starts the scripted stages.
         /// </summary>
         internal void StartDemo()
         {
@@ -55,7 +55,7 @@ namespace Intel.Cysafen.Dppa.Client
             string disclaimer = "This is DPPA demo to show the process. All data shown here is pre-recorded. Each step is shortened and simplified in order to show the full process in short time period, and does not reflect the time used during real tuning process";
             SimpleMessageBoxShow(disclaimer);
             CheckProgress = new CheckProgressDelegate(CheckDemoProgress);
-            CurrentProgress = 1;
+            CurrentProgress = (int)Progress.GatherSystemInformation;
         }
 
         /// <summary>

@@ -350,15 +350,15 @@ namespace Intel.Cysafen.Dppa.Client
             }
 
             {
-                Session[] session = null;
+                Session[] sessions = null;
                 if (ForceRestart)
                 {
-                    session = Client.QuerySessions(MachineId, true);
-                    if (session.Length > 0)
+                    sessions = Client.QuerySessions(MachineId, true);
+                    if (sessions.Length > 0)
                     {
                         Logger.Information("Restart session for system '" + MachineId + "'");
-                        Logger.Verbose(string.Format("Close system '{0}' existing session '{1}'", MachineId, session[0].SessionId));
-                        Client.CloseSession(session[0].SessionId, MachineId);
+                        Logger.Verbose(string.Format("Close system '{0}' existing session '{1}'", MachineId, sessions[0].SessionId));
+                        Client.CloseSession(sessions[0].SessionId, MachineId);
                     }
                 }
             }
@@ -426,14 +426,13 @@ namespace Intel.Cysafen.Dppa.Client
             // needed. With comparison on, one benchmark entry means the pre-tuning run is done and
             // two mean the post-tuning run is done. A non-null thermal suggestion means more tests
             // are needed.
-            Intel.Cysafen.Dppa.Contract.Session[] sessions = this.Client.QuerySessions(MachineId, true);
+            Session[] sessions = this.Client.QuerySessions(MachineId, true);
             if (sessions.Length == 0)
             {
                 CurrentProgress = (int)Progress.GatherSystemInformation;
                 return;
             }
 
-            Intel.Cysafen.Dppa.Contract.Session session = sessions[0];
             int sessionId = sessions[0].SessionId;
             SystemInformation sys_info = Client.QuerySystemInformation(sessionId, MachineId);
             UpdateInformation(sys_info);
