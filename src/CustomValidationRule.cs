@@ -1,12 +1,7 @@
 namespace Intel.Cysafen.Dppa.Client {
     using System;
     using System.Globalization; 
-    using System.ServiceModel; 
-    using System.ServiceProcess; 
-    using System.Runtime.Versioning;
-    using System.Windows;
     using System.Windows.Controls;
-    using Intel.Cysafen.Dppa.Shared; 
 
     public class CustomValidationRule : ValidationRule {
         public string ValidationType { get; set; }
